@@ -582,7 +582,9 @@ namespace CaldaTra
                         SafeWriteLine("[Elev] Too many write failures, reconnecting...");
                         lock (_elevLock)
                         {
-                            try { if (_spElev != null) _spElev.Close(); }
+                            // Closes the stream itself: on Linux, SerialPort.Close waits forever
+                            // for the writes that timed out on a port whose device is gone.
+                            try { if (_spElev != null) _spElev.BaseStream.Close(); }
                             catch { }
                             _spElev             = null;
                             _elevOk             = false;
