@@ -21,8 +21,9 @@ namespace Tests
                 sim.Type("quit");
                 caldaTra.Wait("[SimConnect] MSFS closed.").Wait("[Status] MSFS:  Waiting...");
             }
-            using var again = Run.Sim();
-            caldaTra.Wait(Connected);
+            using (var again = Run.Sim())
+                caldaTra.Wait(Connected);
+            caldaTra.Wait("[SimConnect] Lost: ").Wait("[SimConnect] Connecting...");
         }
 
         [Fact]

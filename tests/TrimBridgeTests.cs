@@ -1,9 +1,11 @@
+using System;
 using System.Threading;
 using Xunit;
 
 namespace Tests
 {
-    // TrimBridge's jobs T1 to T8 (shared/jobs.md), run with the simulator and a trim board stand-in.
+    // TrimBridge's jobs T1 to T8 (shared/jobs.md), run with the simulator and board stand-ins: first
+    // finding the board and the simulator.
     public class TrimBridgeTests
     {
         [Fact]
@@ -39,11 +41,35 @@ namespace Tests
         }
 
         [Fact]
+        public void T4_BannerLinesFromTheBoardArePrinted()
+        {
+            using var board = Run.Board(0, "elev");
+            using var bridge = Run.TrimBridge();
+            bridge.Wait("Matched CalmeNix board on /dev/ttyACM0").Wait("[Board] CALMENIX ELEV");
+        }
+    }
+
+    // The jobs that run once TrimBridge has found the trim board on port 1 and connected to the simulator.
+    public sealed class TrimBridgeConnectedTests : IDisposable
+    {
+        readonly Run sim = Run.Sim(), board = Run.Board(1, "trim"), bridge = Run.TrimBridge();
+
+        public TrimBridgeConnectedTests()
+        {
+            try { bridge.Wait("Connected. Load a flight"); }
+            catch { Dispose(); throw; }
+        }
+
+        public void Dispose()
+        {
+            bridge.Dispose();
+            board.Dispose();
+            sim.Dispose();
+        }
+
+        [Fact]
         public void T3_TheBoardGetsTheTrim()
         {
-            using var sim = Run.Sim();
-            using var board = Run.Board(1, "trim");
-            using var bridge = Run.TrimBridge();
             board.Wait("RX HELLO CALMENIX\n[Board] RX AP=0\n[Board] RX EXT=0\n[Board] RX NORM=0\n");
             sim.Type("trim 0.3");
             board.Wait("RX NORM=500\n");
@@ -54,10 +80,6 @@ namespace Tests
         [Fact]
         public void T4_EncoderClicksMoveTheTrimUnlessTheAutopilotIsOn()
         {
-            using var sim = Run.Sim();
-            using var board = Run.Board(1, "trim");
-            using var bridge = Run.TrimBridge();
-            bridge.Wait("Connected. Load a flight");
             board.Type("up");
             sim.Wait("ELEV_TRIM_UP trim=0.015");
             sim.Type("ap 1");
@@ -69,19 +91,8 @@ namespace Tests
         }
 
         [Fact]
-        public void T4_BannerLinesFromTheBoardArePrinted()
-        {
-            using var board = Run.Board(0, "elev");
-            using var bridge = Run.TrimBridge();
-            bridge.Wait("Matched CalmeNix board on /dev/ttyACM0").Wait("[Board] CALMENIX ELEV");
-        }
-
-        [Fact]
         public void T5_TheBoardFollowsTheAutopilot()
         {
-            using var sim = Run.Sim();
-            using var board = Run.Board(1, "trim");
-            using var bridge = Run.TrimBridge();
             sim.Type("ap 1");
             bridge.Wait("[AP] ON");
             board.Wait("RX AP=1");
@@ -93,10 +104,6 @@ namespace Tests
         [Fact]
         public void T6_ExtShowsTrimMovedByTheSimulatorOnly()
         {
-            using var sim = Run.Sim();
-            using var board = Run.Board(1, "trim");
-            using var bridge = Run.TrimBridge();
-            bridge.Wait("Connected. Load a flight");
             board.Type("up");
             sim.Wait("ELEV_TRIM_UP trim=0.015");
             Thread.Sleep(1000);
@@ -108,10 +115,6 @@ namespace Tests
         [Fact]
         public void T7_KeepaliveRepeatsTheState()
         {
-            using var sim = Run.Sim();
-            using var board = Run.Board(1, "trim");
-            using var bridge = Run.TrimBridge();
-            bridge.Wait("Connected. Load a flight");
             int from = board.Text.Length;
             Thread.Sleep(1300);
             Assert.True(board.Count("RX AP=0", from) >= 2);
@@ -121,9 +124,6 @@ namespace Tests
         [Fact]
         public void T8_SensitivityIsTypedIntoTheConsole()
         {
-            using var sim = Run.Sim();
-            using var board = Run.Board(1, "trim");
-            using var bridge = Run.TrimBridge();
             bridge.Type("5");
             bridge.Wait("Trim sensitivity set to 5");
             board.Type("up");

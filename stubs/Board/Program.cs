@@ -40,7 +40,7 @@ namespace Board
                 if (kind == "trim" && (typed == "up" || typed == "down")) Send("ENC=" + typed.ToUpperInvariant());
                 else if (kind == "flaps" && int.TryParse(typed, out n)) Send("FLAPSIDX=" + n);
                 else if (typed == "quit") return;
-                else Console.WriteLine("[Board] Type " + (kind == "trim" ? "up, down" : kind == "flaps" ? "a lever position" : "nothing but") + " or quit.");
+                else Console.WriteLine("[Board] Unknown command: " + typed);
             }
             Thread.Sleep(Timeout.Infinite);
         }
