@@ -63,7 +63,8 @@ namespace Tests
         {
             using var elev = Run.Board(0, "elev");
             using var sim = Run.Sim();
-            using var caldaTra = Run.CaldaTra();
+            // A locale with a decimal comma changes nothing on the line.
+            using var caldaTra = Run.CaldaTra("de_DE.UTF-8");
             caldaTra.Wait("[Elev] Connected on /dev/ttyACM0");
             sim.Type("trim 0.065");
             elev.Wait("RX ELEVTRIM=+0.500\n");
@@ -76,7 +77,8 @@ namespace Tests
         {
             using var flaps = Run.Board(0, "flaps");
             using var sim = Run.Sim();
-            using var caldaTra = Run.CaldaTra();
+            // A locale with a decimal comma changes nothing on the line.
+            using var caldaTra = Run.CaldaTra("de_DE.UTF-8");
             caldaTra.Wait("[Flaps] Connected on /dev/ttyACM0");
             sim.Type("flaps 25");
             flaps.Wait("RX FLAPS=25.0\n");
@@ -86,17 +88,27 @@ namespace Tests
         public void C6_TheFlapsLeverSetsTheFlapsOnChange()
         {
             using var flaps = Run.Board(0, "flaps");
-            using var sim = Run.Sim();
             using var caldaTra = Run.CaldaTra();
+            using (var sim = Run.Sim())
+            {
+                caldaTra.Wait("[Flaps] Connected on /dev/ttyACM0");
+                flaps.Type("2");
+                sim.Wait("FLAPS_SET 16382 ");
+                flaps.Wait("RX FLAPS=100.0\n");
+                flaps.Type("2");
+                Thread.Sleep(1000);
+                Assert.Equal(1, sim.Count("FLAPS_SET"));
+                flaps.Type("3");
+                caldaTra.Wait("[SimConnect] Exception: ");
+                flaps.Type("2");
+                sim.Wait("FLAPS_SET 16382 ");
+                sim.Type("quit");
+            }
+            // A restarted simulator gets the lever position again.
+            using var again = Run.Sim();
             caldaTra.Wait("[Flaps] Connected on /dev/ttyACM0");
             flaps.Type("2");
-            sim.Wait("FLAPS_SET 16382 ");
-            flaps.Wait("RX FLAPS=100.0\n");
-            flaps.Type("2");
-            Thread.Sleep(1000);
-            Assert.Equal(1, sim.Count("FLAPS_SET"));
-            flaps.Type("3");
-            caldaTra.Wait("[SimConnect] Exception: ");
+            again.Wait("FLAPS_SET 16382 ");
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace Tests
         public static Run Sim() => new Run("dotnet", Dll("stubs/Sim/", "Sim")).Wait("listening");
         public static Run Board(int port, string kind) => new Run("bash", "stubs/board.sh", port.ToString(), kind).Wait("board on");
         public static Run TrimBridge() => new Run("bash", "stubs/ports.sh", "dotnet", Dll("src/TrimBridge/", "TrimBridge"));
-        public static Run CaldaTra() => new Run("bash", "stubs/ports.sh", "dotnet", Dll("src/CaldaTra/", "CaldaTra"));
+        public static Run CaldaTra(string locale = "C") => new Run("bash", "stubs/ports.sh", "env", "LC_ALL=" + locale, "dotnet", Dll("src/CaldaTra/", "CaldaTra"));
 
         // A port whose board stays silent: the cable's other end is left unread.
         public static Run Silent(int port)

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO.Ports;
 using System.Text;
 using System.Threading;
@@ -153,6 +154,7 @@ namespace CaldaTra
                         SafeWriteLine("[SimConnect] Not ready: " + e.Message);
                         // A failed setup leaves _flapsGroupSetup false, so SetFlaps sends nothing
                         // until a full setup succeeds.
+                        try { if (_sc != null) _sc.Dispose(); } catch { }
                         _sc = null;
                         _flapsGroupSetup = false;
                         Thread.Sleep(2000);
@@ -179,6 +181,7 @@ namespace CaldaTra
                 {
                     SafeWriteLine("");
                     SafeWriteLine("[SimConnect] Lost: " + e.Message);
+                    try { if (_sc != null) _sc.Dispose(); } catch { }
                     _sc = null;
                     _simOk = false;
                     _flapsGroupSetup = false;
@@ -203,6 +206,7 @@ namespace CaldaTra
             SafeWriteLine("");
             SafeWriteLine("[SimConnect] MSFS closed.");
             _simOk = false;
+            try { if (_sc != null) _sc.Dispose(); } catch { }
             _sc = null;
             _flapsGroupSetup = false;
             DropSerial();
@@ -326,6 +330,9 @@ namespace CaldaTra
                             _flapsOk         = true;
                             _flapsWriteFailCount = 0;
                             _flapsScanAnnounced  = false;
+                            // Cleared for each unit found, so its lever position goes to the sim
+                            // again after a reconnect, even when unchanged.
+                            _lastFlapsIdx        = -1;
                         }
                         SafeWriteLine("[Flaps] Connected on " + sp.PortName);
                         // Each successful detection starts its own read thread, bound to that one
@@ -561,7 +568,7 @@ namespace CaldaTra
                 // A positive value gets an explicit "+", so the sign is always present, for
                 // example ELEVTRIM=+0.500 and ELEVTRIM=-0.250.
                 string sign = _lastNorm >= 0 ? "+" : "";
-                string ln   = "ELEVTRIM=" + sign + _lastNorm.ToString("0.000");
+                string ln   = "ELEVTRIM=" + sign + _lastNorm.ToString("0.000", CultureInfo.InvariantCulture);
 
                 if (SendSerial(sp, ln))
                 {
@@ -616,7 +623,7 @@ namespace CaldaTra
 
             if (!needSend) return;
 
-            string ln = "FLAPS=" + _lastFlapsPct.ToString("0.0");
+            string ln = "FLAPS=" + _lastFlapsPct.ToString("0.0", CultureInfo.InvariantCulture);
 
             if (SendSerial(sp, ln))
             {
