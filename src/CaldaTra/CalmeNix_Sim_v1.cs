@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO.Ports;
 using System.Text;
@@ -42,6 +43,8 @@ namespace CaldaTra
         static readonly object _elevLock   = new object();
         static readonly object _flapsLock  = new object();
         static readonly object _consoleLock = new object();
+        // Ports that a probe in ProbeAllPorts has open at this moment.
+        static readonly HashSet<string> _probing = new HashSet<string>();
 
         static volatile bool  _elevOk     = false;
         static SerialPort     _spElev     = null;
@@ -454,6 +457,14 @@ namespace CaldaTra
                     if (_flapsOk && _spFlaps != null && _spFlaps.PortName == name)
                         continue;
                 }
+                // A port that the other loop is probing at this moment is skipped as well. Both
+                // probes can open a port at the same instant, and closing one handle lifts the
+                // port's exclusive lock, so the elevator probe could go on reading the flaps unit's
+                // lines.
+                lock (_probing)
+                {
+                    if (!_probing.Add(name)) continue;
+                }
 
                 SerialPort sp = null;
                 try
@@ -542,6 +553,10 @@ namespace CaldaTra
                 catch
                 {
                     try { if (sp != null) sp.Close(); } catch { }
+                }
+                finally
+                {
+                    lock (_probing) { _probing.Remove(name); }
                 }
             }
             return null;
