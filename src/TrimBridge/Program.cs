@@ -363,13 +363,13 @@ namespace TrimBridge
                 try { sc.ReceiveMessage(); }
                 catch (Exception ex) { Console.WriteLine("[SimConnect] Receive failed: " + ex.Message); }
 
-// Serial events queue work here, and this main thread performs it.
-Action work;
+                // Serial events queue work here, and this main thread performs it.
+                Action work;
 
-while (MainThreadQueue.TryDequeue(out work))
-{
-    work();
-}
+                while (MainThreadQueue.TryDequeue(out work))
+                {
+                    work();
+                }
 
                 long now = Clock.ElapsedMilliseconds;
 
