@@ -131,8 +131,7 @@ namespace TrimBridge
                     if (int.TryParse(s, out v))
                     {
                         // Input outside the range is clamped to 1..50, not rejected.
-                        v = ClampInt(v, 1, 50);
-                        clicksPerEncoderTick = v;
+                        clicksPerEncoderTick = ClampInt(v, 1, 50);
                         Console.WriteLine("[Input] Trim sensitivity set to " + clicksPerEncoderTick);
                     }
                     else
@@ -186,11 +185,9 @@ namespace TrimBridge
                     try { test.DiscardInBuffer(); } catch { }
                     try { test.DiscardOutBuffer(); } catch { }
 
-                    bool match = false;
-
                     // Up to 6 hellos, each followed by at most 500 ms of reading. A read timeout
                     // ends that attempt early.
-                    for (int attempt = 0; attempt < 6 && !match; attempt++)
+                    for (int attempt = 0; attempt < 6; attempt++)
                     {
                         try { test.WriteLine("HELLO CALMENIX"); } catch { }
 
@@ -210,7 +207,6 @@ namespace TrimBridge
                                 if (line.StartsWith("CALMENIX", StringComparison.OrdinalIgnoreCase))
                                 {
                                     Console.WriteLine("[Serial] Matched CalmeNix board on " + port);
-                                    match = true;
                                     // The matching port stays open and is returned. Every other
                                     // port is closed before the next one is probed.
                                     return test;
