@@ -318,7 +318,7 @@ namespace TrimBridge
                         DEFINITIONS.TrimStruct,
                         SimConnect.SIMCONNECT_OBJECT_ID_USER,
                         SIMCONNECT_PERIOD.SIM_FRAME,
-                        0,
+                        SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT,
                         0,
                         0,
                         0);
