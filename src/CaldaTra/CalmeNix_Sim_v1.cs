@@ -514,12 +514,12 @@ namespace CaldaTra
                         }
 
                         if (l.Length == 0) continue;
-                        bool hasD = l.IndexOf("CALMENIX", StringComparison.OrdinalIgnoreCase) >= 0;
-                        bool hasK = l.IndexOf(keyword,   StringComparison.OrdinalIgnoreCase) >= 0;
+                        bool hasCalmeNix = l.IndexOf("CALMENIX", StringComparison.OrdinalIgnoreCase) >= 0;
+                        bool hasKeyword  = l.IndexOf(keyword,   StringComparison.OrdinalIgnoreCase) >= 0;
 
                         // A line containing both CALMENIX and the keyword is a direct match for the
                         // unit being looked for.
-                        if (hasD && hasK) return sp;
+                        if (hasCalmeNix && hasKeyword) return sp;
 
                         if (keyword.Equals("FLAPS", StringComparison.OrdinalIgnoreCase))
                         {
@@ -542,7 +542,7 @@ namespace CaldaTra
 
                         // A banner for the other kind of unit ends the probe of this port at once,
                         // instead of waiting out BANNER_WAIT_MS.
-                        if (hasD && !hasK)
+                        if (hasCalmeNix && !hasKeyword)
                             break;
                     }
 
@@ -572,13 +572,13 @@ namespace CaldaTra
             lock (_elevLock) { sp = _spElev; }
             if (sp == null || !sp.IsOpen) return;
 
-            long  now    = _clock.ElapsedMilliseconds;
-            bool  keepEl = (now - _lastKeepMs >= KEEPALIVE_MS);
+            long  now       = _clock.ElapsedMilliseconds;
+            bool  keepAlive = (now - _lastKeepMs >= KEEPALIVE_MS);
 
             // A line is sent when the trim has moved by at least 0.01 in norm units, or when
             // KEEPALIVE_MS has passed since the last keepalive. This way the unit keeps hearing
             // from the bridge even when nothing changes.
-            if (Math.Abs(_lastNorm - _lastSentNorm) >= 0.01f || keepEl)
+            if (Math.Abs(_lastNorm - _lastSentNorm) >= 0.01f || keepAlive)
             {
                 // A positive value gets an explicit "+", so the sign is always present, for
                 // example ELEVTRIM=+0.500 and ELEVTRIM=-0.250.
@@ -589,7 +589,7 @@ namespace CaldaTra
                 {
                     _lastSentNorm = _lastNorm;
                     _elevWriteFailCount = 0;
-                    if (keepEl) _lastKeepMs = now;
+                    if (keepAlive) _lastKeepMs = now;
                 }
                 else
                 {
@@ -628,13 +628,13 @@ namespace CaldaTra
             lock (_flapsLock) { sp = _spFlaps; }
             if (sp == null || !sp.IsOpen) return;
 
-            long  now    = _clock.ElapsedMilliseconds;
-            bool  keepEl = (now - _lastKeepFlapsMs >= KEEPALIVE_MS);
+            long  now       = _clock.ElapsedMilliseconds;
+            bool  keepAlive = (now - _lastKeepFlapsMs >= KEEPALIVE_MS);
 
             // A flap change of 0.5 percentage points or more is sent at once. Smaller changes wait
             // for the keepalive. _lastSentFlapsPct starts at -1, so the first tick always sends.
             bool  needSend = Math.Abs(_lastFlapsPct - _lastSentFlapsPct) >= 0.5f
-                          || keepEl;
+                          || keepAlive;
 
             if (!needSend) return;
 
@@ -644,7 +644,7 @@ namespace CaldaTra
             {
                 _lastSentFlapsPct = _lastFlapsPct;
                 _flapsWriteFailCount = 0;
-                if (keepEl) _lastKeepFlapsMs = now;
+                if (keepAlive) _lastKeepFlapsMs = now;
             }
             else
             {
@@ -689,15 +689,15 @@ namespace CaldaTra
         {
             // Maps -1..+1 onto cells 0..10, with 0 at the centre cell 5. For example, norm 0.5
             // gives Math.Round(7.5), which is 8 (to even).
-            int POS = (int)Math.Round((norm + 1f) * 5f);
-            if (POS < 0)  POS = 0;
-            if (POS > 10) POS = 10;
+            int pos = (int)Math.Round((norm + 1f) * 5f);
+            if (pos < 0)  pos = 0;
+            if (pos > 10) pos = 10;
 
             StringBuilder b = new StringBuilder();
             b.Append("DN [");
             for (int i = 0; i < 11; i++)
             {
-                b.Append(i == POS ? "X" : "-");
+                b.Append(i == pos ? "X" : "-");
                 if (i < 10) b.Append(" ");
             }
             b.Append("] UP");
