@@ -340,8 +340,7 @@ namespace CaldaTra
                         SafeWriteLine("[Flaps] Connected on " + sp.PortName);
                         // Each successful detection starts its own read thread, bound to that one
                         // port instance.
-                        SerialPort readSp = sp;
-                        var rt = new Thread(() => FlapsReadLoop(readSp)) { IsBackground = true };
+                        var rt = new Thread(() => FlapsReadLoop(sp)) { IsBackground = true };
                         rt.Start();
                         PrintStatus();
                     }
